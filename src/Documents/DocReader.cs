@@ -297,7 +297,7 @@ public static class DocReader
 
         var geometry = new DocTable
         {
-            Indent = TwipsToCm(properties?.TableIndentation?.Width?.Value?.ToString()),
+            Indent = TwipsToCm(properties?.TableIndentation?.Width?.Value.ToString()),
             Width = properties?.TableWidth?.Type?.Value == Wordprocessing.TableWidthUnitValues.Dxa
                 ? TwipsToCm(properties.TableWidth.Width?.Value) : null,
             // Tabelele „fexibile"
