@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(Color.FromRgb(237, 240, 244));
         WindowPlacement.Restore(this);
-        // Restore leaves CenterScreen only when it placed the window, so reaching this branch
+        // Restore leaves CenterScreen only when it did not place the window, so reaching this branch
         // means no saved placement: clamp to the work area and start maximized.
         if (WindowStartupLocation == WindowStartupLocation.CenterScreen)
         {
