@@ -97,7 +97,6 @@ function closeTab(id) {
   tab.tabEl.remove();
   setDirty(tab, false);
   tabs.delete(id);
-  send({ type: 'dirty', count: [...tabs.values()].filter((t) => t.dirty).length });
   activate(tabs.size > 0 ? [...tabs.keys()].at(-1) : null);
 }
 

@@ -57,7 +57,7 @@ function runElement(run, style) {
   if (isSpecial(run)) {
     // Opaque content is shown by its preview and kept untouched.
     span.className = 'opaque';
-    span.textContent = run.preview ?? (run.field ? '{camp}' : '▣');
+    span.textContent = run.preview ?? (run.field ? '' : '▣');
     span.dataset.special = '';
     span.contentEditable = 'false';
     return span;
