@@ -92,7 +92,8 @@ public static class SheetReader
                     EndRow = m.RangeAddress.LastAddress.RowNumber - 1, EndColumn = m.RangeAddress.LastAddress.ColumnNumber - 1,
                 });
             // Points to pixels at 96 DPI, the inverse of SheetWriter: 15 pt gives 20 px.
-            foreach (var row in ws.RowsUsed(XLCellsUsedOptions.All).Concat(ws.Rows()).DistinctBy(r => r.RowNumber()))
+            // Rows() holds the rows with cells and those with settings of their own.
+            foreach (var row in ws.Rows())
             {
                 var custom = Math.Abs(row.Height - ws.RowHeight) > 0.01;
                 if (row.IsHidden || custom)
@@ -100,7 +101,7 @@ public static class SheetReader
                         new UniverRow { Hd = row.IsHidden ? 1 : 0, H = custom ? Math.Round(row.Height * 96.0 / 72.0, 2) : null };
             }
             // Character units to pixels, the inverse of SheetWriter: 10 gives 10 × 7 + 5 = 75 px.
-            foreach (var col in ws.ColumnsUsed(XLCellsUsedOptions.All).Concat(ws.Columns()).DistinctBy(c => c.ColumnNumber()))
+            foreach (var col in ws.Columns())
             {
                 var custom = Math.Abs(col.Width - ws.ColumnWidth) > 0.01;
                 if (col.IsHidden || custom)
