@@ -97,6 +97,10 @@ public sealed class RelayStandIn : IDisposable
         var question = blocks.LastOrDefault(b => Type(b) == "text")?["text"]?.GetValue<string>().Trim() ?? "";
         var files = blocks.Where(b => Type(b) == "document").Select(b => b["source"]?["file_id"]?.GetValue<string>()).OfType<string>().ToList();
         var tool = results.Count == 0 ? tools.FirstOrDefault(t => question == t || question.StartsWith(t + " ", StringComparison.Ordinal) || question.StartsWith(t + "{", StringComparison.Ordinal)) : null;
+        // What follows the tool's name is its input: nothing, or a JSON object; anything else makes it a plain question.
+        var input = tool is null ? "" : question[tool.Length..].Trim();
+        if (input.Length == 0) input = "{}";
+        if (tool is not null && !IsObject(input)) tool = null;
 
         response.ContentType = "text/event-stream";
         response.SendChunked = true;
@@ -114,9 +118,6 @@ public sealed class RelayStandIn : IDisposable
         string stop;
         if (tool is not null)
         {
-            var input = question[tool.Length..].Trim();
-            if (input.Length == 0) input = "{}";
-            JsonNode.Parse(input);
             await Event(response, "content_block_start", new JsonObject
             {
                 ["type"] = "content_block_start", ["index"] = 0,
@@ -157,6 +158,12 @@ public sealed class RelayStandIn : IDisposable
             ["usage"] = new JsonObject { ["output_tokens"] = 1 },
         });
         await Event(response, "message_stop", new JsonObject { ["type"] = "message_stop" });
+    }
+
+    private static bool IsObject(string json)
+    {
+        try { return JsonNode.Parse(json) is JsonObject; }
+        catch (JsonException) { return false; }
     }
 
     private static string? Type(JsonNode block) => block["type"]?.GetValue<string>();
