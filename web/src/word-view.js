@@ -106,8 +106,9 @@ export function openWord(container, doc, { onDirty, onImage }) {
       p.contentEditable = 'true';
       elements.set(block, p);
       p.addEventListener('input', () => { setText(block, textIn(p)); onDirty(); });
-      p.addEventListener('keyup', () => { lastCaret = { block, blocks, offset: caretOffset(p) ?? 0 }; });
-      p.addEventListener('mouseup', () => { lastCaret = { block, blocks, offset: caretOffset(p) ?? 0 }; });
+      const remember = () => { lastCaret = { block, offset: caretOffset(p) ?? 0 }; };
+      p.addEventListener('keyup', remember);
+      p.addEventListener('mouseup', remember);
       p.addEventListener('keydown', (event) => keydown(event, p, block, blocks));
     }
     return p;

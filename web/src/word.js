@@ -29,6 +29,9 @@ const textFormat = (block) => {
   return format;
 };
 
+/** A paragraph keeps at least one text run, so the caret has somewhere to go. */
+const withText = (runs, block) => (runs.some((r) => !isSpecial(r)) ? runs : [...runs, { ...textFormat(block), text: '' }]);
+
 /**
  * Splits runs at a text offset: the runs before it and the runs from it on. A special run at the
  * offset goes with the second part, so it follows the caret.
@@ -82,15 +85,14 @@ export function setText(block, text) {
     if (next.length > 0 || value.length === 0) runs.push({ ...run, text: next });
   }
   if (!placed) runs.push({ ...textFormat(block), text: inserted });
-  if (!runs.some((r) => !isSpecial(r))) runs.push({ ...textFormat(block), text: '' });
-  block.runs = runs;
+  block.runs = withText(runs, block);
 }
 
 /** Enter: the paragraph splits at the offset; the second half is a new block after it. */
 export function splitBlock(container, index, offset) {
   const block = container[index];
   const [before, after] = splitRuns(block.runs, offset);
-  block.runs = before.some((r) => !isSpecial(r)) ? before : [...before, { ...textFormat(block), text: '' }];
+  block.runs = withText(before, block);
   const created = newParagraphLike(block, after);
   container.splice(index + 1, 0, created);
   return created;
@@ -103,8 +105,7 @@ export function joinBlock(container, index) {
   const offset = textOf(previous).length;
   const keep = (previous.runs ?? []).filter((r) => isSpecial(r) || r.text !== '');
   const moved = (container[index].runs ?? []).filter((r) => isSpecial(r) || r.text !== '');
-  previous.runs = [...keep, ...moved];
-  if (!previous.runs.some((r) => !isSpecial(r))) previous.runs.push({ ...textFormat(container[index]), text: '' });
+  previous.runs = withText([...keep, ...moved], container[index]);
   container.splice(index, 1);
   return offset;
 }
