@@ -1,3 +1,4 @@
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 
 namespace SelraRel.Documents;
@@ -17,10 +18,10 @@ public static partial class DocWriter
             return;
         }
         var indent = props.Indentation ??= new Indentation();
-        indent.Left = TwipsText(block.Indent);
-        indent.Right = TwipsText(block.IndentRight);
-        indent.FirstLine = block.FirstLine is >= 0 ? TwipsText(block.FirstLine) : null;
-        indent.Hanging = block.FirstLine is < 0 ? TwipsText(-block.FirstLine) : null;
+        indent.Left = OptionalValue(TwipsText(block.Indent));
+        indent.Right = OptionalValue(TwipsText(block.IndentRight));
+        indent.FirstLine = OptionalValue(block.FirstLine is >= 0 ? TwipsText(block.FirstLine) : null);
+        indent.Hanging = OptionalValue(block.FirstLine is < 0 ? TwipsText(-block.FirstLine) : null);
     }
 
     /// <summary>
@@ -37,8 +38,8 @@ public static partial class DocWriter
             return;
         }
         var spacing = props.SpacingBetweenLines ??= new SpacingBetweenLines();
-        spacing.Before = Points(block.SpaceBefore);
-        spacing.After = Points(block.SpaceAfter);
+        spacing.Before = OptionalValue(Points(block.SpaceBefore));
+        spacing.After = OptionalValue(Points(block.SpaceAfter));
         spacing.BeforeAutoSpacing = block.SpaceBeforeAuto == true ? true : null;
         spacing.AfterAutoSpacing = block.SpaceAfterAuto == true ? true : null;
         switch (block.LineRule)
@@ -57,6 +58,12 @@ public static partial class DocWriter
                 break;
         }
     }
+
+    /// <summary>
+    /// A null text leaves the attribute out. A null string converted to StringValue would write
+    /// the attribute with an empty value.
+    /// </summary>
+    private static StringValue? OptionalValue(string? text) => text is null ? null : new StringValue(text);
 
     /// <summary>Points to twips as text: 6 pt gives "120".</summary>
     private static string? Points(double? points) => points.HasValue ? ((int)Math.Round(points.Value * 20)).ToString() : null;

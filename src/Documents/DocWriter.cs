@@ -89,7 +89,7 @@ public static partial class DocWriter
     // se inserează pe poziție, cel șters se scoate, iar tabelele se aplică celulă cu celulă.
     private static void Apply(OpenXmlCompositeElement container, List<DocBlock> blocks,
         Dictionary<string, DocBlock> originalById, WordprocessingDocument word,
-        IReadOnlyDictionary<string, PendingImage>? images)
+        IReadOnlyDictionary<string, PendingImage>? images, string? cellPrefix = null)
     {
         // Elementele existente din container indexate după id-ul prevăzut.
         var existing = new Dictionary<string, OpenXmlElement>();
@@ -99,8 +99,9 @@ public static partial class DocWriter
         // DocReader numbered the same container. For body children [Paragraph, Table, Paragraph]
         // the ids are p0, p1 and p2.
         int index = -1;
-        var prefix = container is TableCell cell ? CellPrefix(cell) :
-                     container is SdtContentBlock sdt ? SdtPrefix(sdt) : "";
+        // A table's cells take their prefix from the table's id, its position as read.
+        var prefix = cellPrefix ?? (container is TableCell cell ? CellPrefix(cell) :
+                     container is SdtContentBlock sdt ? SdtPrefix(sdt) : "");
         foreach (var child in container.ChildElements)
         {
             index++;
@@ -199,7 +200,7 @@ public static partial class DocWriter
         {
             var cells = DocReader.TableCells(rows[r]).ToList();
             for (int c = 0; c < block.Rows[r].Count && c < cells.Count; c++)
-                Apply(cells[c], block.Rows[r][c].Blocks, originalById, word, images);
+                Apply(cells[c], block.Rows[r][c].Blocks, originalById, word, images, $"{block.Id}.{r}.{c}");
         }
     }
 

@@ -14,7 +14,10 @@ public sealed class DocTests : IDisposable
 
     private static string TextOf(DocBlock block) => string.Concat(block.Runs!.Select(r => r.Text));
 
-    /// <summary>Four paragraphs; the second has a bold run and an italic one.</summary>
+    /// <summary>
+    /// Four paragraphs, then a table of two cells. The second paragraph has a bold run and an
+    /// italic one; the last has its own indent and spacing.
+    /// </summary>
     private string MakeDocx()
     {
         var path = PathOf("scrisoare.docx");
@@ -26,7 +29,11 @@ public sealed class DocTests : IDisposable
                 new Run(new RunProperties(new Bold()), new Text("Gros ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }),
                 new Run(new RunProperties(new Italic()), new Text("inclinat"))),
             new Paragraph(new Run(new Text("De sters"))),
-            new Paragraph(new ParagraphProperties(new Indentation { Left = "567" }), new Run(new Text("Ultimul")))));
+            new Paragraph(new ParagraphProperties(new SpacingBetweenLines { After = "200" }, new Indentation { Left = "567" }), new Run(new Text("Ultimul"))),
+            new Table(new TableProperties(), new TableGrid(new GridColumn { Width = "2000" }, new GridColumn { Width = "2000" }),
+                new TableRow(
+                    new TableCell(new Paragraph(new Run(new Text("Celula A1")))),
+                    new TableCell(new Paragraph(new Run(new Text("Celula B1"))))))));
         main.Document.Save();
         return path;
     }
@@ -38,7 +45,7 @@ public sealed class DocTests : IDisposable
         var read = DocReader.Read(path);
         Assert.Null(read.Notice);
         var original = read.Document;
-        Assert.Equal(["Primul", "Gros inclinat", "De sters", "Ultimul"], original.Blocks.Select(TextOf));
+        Assert.Equal(["Primul", "Gros inclinat", "De sters", "Ultimul"], original.Blocks.Take(4).Select(TextOf));
         Assert.Equal(1.0, original.Blocks[3].Indent);
 
         // The page sends the model back as JSON, with the edits made on it.
@@ -52,20 +59,27 @@ public sealed class DocTests : IDisposable
         edited.Blocks[3].LineRule = "auto";
         edited.Blocks[3].LineSpacing = 1.5;
         edited.Blocks[3].SpaceAfter = 6;
+        // A paragraph above the table moves it one place down in the file.
+        edited.Blocks.Insert(4, new DocBlock { Id = "", Runs = [new DocRun { Text = "Deasupra tabelului" }] });
 
         var target = PathOf("salvat.docx");
         DocWriter.Write(target, edited, original, path);
         var back = DocReader.Read(target).Document;
 
-        Assert.Equal(["Primul, schimbat", "Gros inclinat", "Nou", "Ultimul"], back.Blocks.Select(TextOf));
+        Assert.Equal(["Primul, schimbat", "Gros inclinat", "Nou", "Ultimul", "Deasupra tabelului"], back.Blocks.Take(5).Select(TextOf));
+        // Each cell keeps its one paragraph, with its text once.
+        Assert.Equal(["Celula A1", "Celula B1"], back.Blocks[5].Rows![0].Select(cell => string.Join("|", cell.Blocks.Select(TextOf))));
         var last = back.Blocks[3];
         Assert.Equal((2.0, -0.5, "auto", 1.5, 6.0), (last.Indent!.Value, last.FirstLine!.Value, last.LineRule, last.LineSpacing!.Value, last.SpaceAfter!.Value));
         // The untouched paragraph keeps its two runs and their formatting.
         Assert.Equal([true, null], back.Blocks[1].Runs!.Select(r => r.Bold));
         Assert.Equal([null, true], back.Blocks[1].Runs!.Select(r => r.Italic));
         using var word = WordprocessingDocument.Open(target, false);
-        var ind = word.MainDocumentPart!.Document.Body!.Elements<Paragraph>().Last().ParagraphProperties!.Indentation!;
-        Assert.Equal(("1134", "283"), (ind.Left!.Value, ind.Hanging!.Value));
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(word).Select(error => error.Description));
+        var props = word.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ElementAt(3).ParagraphProperties!;
+        Assert.Equal(("1134", "283"), (props.Indentation!.Left!.Value, props.Indentation.Hanging!.Value));
+        // What the model leaves null is left out, not written empty.
+        Assert.Equal([null, null, null], new object?[] { props.Indentation.Right, props.Indentation.FirstLine, props.SpacingBetweenLines!.Before });
     }
 
     [Fact]
@@ -75,6 +89,7 @@ public sealed class DocTests : IDisposable
         var original = DocReader.Read(path).Document;
         var edited = DocReader.Read(path).Document;
         edited.Blocks[3].Indent = null;
+        edited.Blocks[3].SpaceAfter = null;
         edited.Blocks[3].Runs![0].Text = "Ultimul!";
 
         var target = PathOf("fara.docx");
