@@ -214,7 +214,7 @@ public static class SheetReader
             var value = field.ToString();
             field.Clear();
             if (value.Length > 0)
-                Put(sheet, row, column, double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)
+                Put(sheet, row, column, double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) && double.IsFinite(number)
                     ? new UniverCell { V = number, T = CellValueType.Number }
                     : new UniverCell { V = value, T = CellValueType.String });
         }

@@ -164,7 +164,7 @@ public sealed class HostBridge
 
     private FileDto NewDocument(string? templateId)
     {
-        var template = templateId is null ? null : DocTemplates.Find(templateId);
+        var template = templateId is null ? null : DocTemplates.Find(templateId) ?? throw new InvalidOperationException("Sablonul nu mai exista.");
         var doc = _session.Register(NewPath("Document nou", ".docx"), DocumentKind.Doc);
         doc.IsNew = true;
         doc.TemplateSource = template?.Path;

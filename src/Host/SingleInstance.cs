@@ -21,7 +21,11 @@ public sealed class SingleInstance : IDisposable
 
     public bool IsFirst { get; }
 
-    /// <summary>Serves the pipe on a background thread; each connection brings one list of paths, one a line.</summary>
+    /// <summary>
+    /// Serves the pipe on a background thread; each connection brings one list of paths, one a
+    /// line. Each list is handed on to the thread pool, so the pipe is free for the next start
+    /// while the callback still works.
+    /// </summary>
     public void Listen(Action<string[]> onFiles)
     {
         var thread = new Thread(() =>
@@ -34,7 +38,7 @@ public sealed class SingleInstance : IDisposable
                     server.WaitForConnectionAsync(_stop.Token).GetAwaiter().GetResult();
                     using var reader = new StreamReader(server);
                     var paths = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                    if (paths.Length > 0) onFiles(paths);
+                    if (paths.Length > 0) Task.Run(() => onFiles(paths));
                 }
                 catch (OperationCanceledException) { return; }
                 // A client that broke off mid-way costs only its own message.
@@ -48,7 +52,8 @@ public sealed class SingleInstance : IDisposable
     public static void Forward(IEnumerable<string> paths)
     {
         using var client = new NamedPipeClientStream(".", Name, PipeDirection.Out);
-        client.Connect(5000);
+        try { client.Connect(5000); }
+        catch (TimeoutException) { return; }
         using var writer = new StreamWriter(client);
         writer.Write(string.Join('\n', paths));
     }

@@ -7,20 +7,28 @@ namespace SelraRel.Tests;
 public sealed class HostTests
 {
     [Fact]
-    public async Task A_second_instance_is_not_first_and_forwards_its_files_to_the_first()
+    public void A_second_instance_is_not_first_and_forwards_its_files_to_the_first_even_while_it_is_busy()
     {
+        // With no first instance listening, a forward gives up quietly.
+        SingleInstance.Forward([@"C:\date\pierdut.xlsx"]);
+
         using var first = new SingleInstance();
         Assert.True(first.IsFirst);
-        var received = new TaskCompletionSource<string[]>();
-        first.Listen(files => received.TrySetResult(files));
+        var received = new System.Collections.Concurrent.BlockingCollection<string[]>();
+        using var busy = new ManualResetEventSlim();
+        // The callback stays busy until the test ends, as a slow open would.
+        first.Listen(files => { received.Add(files); busy.Wait(); });
 
         using (var second = new SingleInstance())
         {
             Assert.False(second.IsFirst);
             SingleInstance.Forward([@"C:\date\a.xlsx", @"C:\date\b c.docx"]);
+            Assert.True(received.TryTake(out var one, TimeSpan.FromMinutes(1)));
+            SingleInstance.Forward([@"C:\date\c.pdf"]);
+            Assert.True(received.TryTake(out var two, TimeSpan.FromMinutes(1)));
+            Assert.Equal([[@"C:\date\a.xlsx", @"C:\date\b c.docx"], [@"C:\date\c.pdf"]], new[] { one, two });
         }
-
-        Assert.Equal([@"C:\date\a.xlsx", @"C:\date\b c.docx"], await received.Task.WaitAsync(TimeSpan.FromMinutes(1)));
+        busy.Set();
     }
 
     [Fact]

@@ -102,7 +102,7 @@ public sealed class SheetTests : IDisposable
     public void Opening_a_csv_splits_on_the_semicolon_and_keeps_quoted_fields()
     {
         var path = PathOf("lista.csv");
-        File.WriteAllText(path, "nume;\"suma; totala\"\r\n\"Ion \"\"Mic\"\"\";12.5\r\n\"doua\nrânduri\";x,y\r\n",
+        File.WriteAllText(path, "nume;\"suma; totala\"\r\n\"Ion \"\"Mic\"\"\";12.5\r\n\"doua\nrânduri\";x,y\r\nNaN;-Infinity\r\n",
             new UTF8Encoding(true));
 
         var wb = SheetReader.Read(path);
@@ -113,6 +113,8 @@ public sealed class SheetTests : IDisposable
         Assert.Equal(12.5, Cell(wb, 1, 1).V);
         Assert.Equal("doua\nrânduri", Cell(wb, 2, 0).V);
         Assert.Equal("x,y", Cell(wb, 2, 1).V);
+        // Only a finite number becomes a number; the payload could not hold the others.
+        Assert.Equal(("NaN", "-Infinity"), (Cell(wb, 3, 0).V, Cell(wb, 3, 1).V));
     }
 
     [Fact]

@@ -253,7 +253,12 @@ $('reset').addEventListener('click', () => {
   send({ type: 'ai-reset', id: active });
   tab.chat.replaceChildren();
 });
-$('restart').addEventListener('click', () => send({ type: 'apply-update' }));
+$('restart').addEventListener('click', () => {
+  // Actualizarea inchide aplicatia imediat, fara intrebarea de la inchiderea ferestrei.
+  const dirty = [...tabs.values()].some((t) => t.dirty);
+  if (dirty && !confirm('Unele documente au modificari nesalvate, care se pierd. Repornesti oricum?')) return;
+  send({ type: 'apply-update' });
+});
 
 refreshBar();
 renderStart();
