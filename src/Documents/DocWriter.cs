@@ -99,9 +99,8 @@ public static partial class DocWriter
         // DocReader numbered the same container. For body children [Paragraph, Table, Paragraph]
         // the ids are p0, p1 and p2.
         int index = -1;
-        // A table's cells take their prefix from the table's id, its position as read.
-        var prefix = cellPrefix ?? (container is TableCell cell ? CellPrefix(cell) :
-                     container is SdtContentBlock sdt ? SdtPrefix(sdt) : "");
+        // A table's cells get their prefix from ApplyTable, built on the table's id as read.
+        var prefix = cellPrefix ?? (container is SdtContentBlock sdt ? SdtPrefix(sdt) : "");
         foreach (var child in container.ChildElements)
         {
             index++;
