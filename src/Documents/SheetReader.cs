@@ -16,7 +16,7 @@ public static class SheetReader
 {
     public static UniverWorkbook Read(string path)
     {
-        var wb = new UniverWorkbook { Id = "wb-" + Guid.NewGuid().ToString("N")[..8], Name = Path.GetFileNameWithoutExtension(path) };
+        var wb = new UniverWorkbook { Id = UniverWorkbook.NewId(), Name = Path.GetFileNameWithoutExtension(path) };
         switch (Path.GetExtension(path).ToLowerInvariant())
         {
             case ".xls": ReadXls(path, wb); break;

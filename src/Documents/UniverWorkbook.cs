@@ -18,6 +18,9 @@ public static class UniverJson
 /// </summary>
 public sealed class UniverWorkbook
 {
+    /// <summary>A fresh id for a workbook made here rather than in Univer.</summary>
+    public static string NewId() => "wb-" + Guid.NewGuid().ToString("N")[..8];
+
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     public List<string> SheetOrder { get; set; } = [];

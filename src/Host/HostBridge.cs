@@ -305,7 +305,7 @@ public sealed class HostBridge
             sheet.ColumnCount = Math.Max(sheet.ColumnCount, values.Count);
         }
         sheet.RowCount = Math.Max(sheet.RowCount, rows.Count);
-        var workbook = new UniverWorkbook { Id = "wb-" + Guid.NewGuid().ToString("N")[..8], Name = name, SheetOrder = [sheet.Id] };
+        var workbook = new UniverWorkbook { Id = UniverWorkbook.NewId(), Name = name, SheetOrder = [sheet.Id] };
         workbook.Sheets[sheet.Id] = sheet;
 
         var doc = _session.Register(NewPath(name, ".xlsx"), DocumentKind.Sheet);
