@@ -89,7 +89,7 @@ public static partial class DocWriter
     // se inserează pe poziție, cel șters se scoate, iar tabelele se aplică celulă cu celulă.
     private static void Apply(OpenXmlCompositeElement container, List<DocBlock> blocks,
         Dictionary<string, DocBlock> originalById, WordprocessingDocument word,
-        IReadOnlyDictionary<string, PendingImage>? images, string? cellPrefix = null)
+        IReadOnlyDictionary<string, PendingImage>? images, string? idPrefix = null)
     {
         // Elementele existente din container indexate după id-ul prevăzut.
         var existing = new Dictionary<string, OpenXmlElement>();
@@ -99,8 +99,9 @@ public static partial class DocWriter
         // DocReader numbered the same container. For body children [Paragraph, Table, Paragraph]
         // the ids are p0, p1 and p2.
         int index = -1;
-        // A table's cells get their prefix from ApplyTable, built on the table's id as read.
-        var prefix = cellPrefix ?? (container is SdtContentBlock sdt ? SdtPrefix(sdt) : "");
+        // A table cell or a content control gets its prefix from its caller, built on its id as
+        // read: ApplyTable passes the cell's, the content control loop below the control's.
+        var prefix = idPrefix ?? "";
         foreach (var child in container.ChildElements)
         {
             index++;
@@ -119,7 +120,7 @@ public static partial class DocWriter
         {
             // The trailing "." keeps the control p1 from claiming the blocks of p10.
             var inSdt = blocks.Where(b => b.Id.StartsWith(sdtId + ".", StringComparison.Ordinal)).ToList();
-            if (inSdt.Count > 0) Apply(sdtContent, inSdt, originalById, word, images);
+            if (inSdt.Count > 0) Apply(sdtContent, inSdt, originalById, word, images, sdtId);
         }
         // Blocks routed into a content control are dropped from this list. Otherwise they would
         // not match any element here and would be inserted a second time as new paragraphs.
@@ -201,42 +202,6 @@ public static partial class DocWriter
             for (int c = 0; c < block.Rows[r].Count && c < cells.Count; c++)
                 Apply(cells[c], block.Rows[r][c].Blocks, originalById, word, images, $"{block.Id}.{r}.{c}");
         }
-    }
-
-    // Prefixul id-urilor pentru blocurile dintr-un content control.
-    private static string SdtPrefix(SdtContentBlock content)
-    {
-        // An SdtContentBlock sits inside its SdtBlock; the position of that SdtBlock among its
-        // siblings gives the id.
-        var sdt = content.Parent;
-        var container = sdt?.Parent;
-        if (sdt == null || container == null) return "";
-        int index = container.ChildElements.ToList().IndexOf(sdt);
-        // The prefix is built recursively, the same way as the ids in Apply, for controls nested
-        // in cells or other controls.
-        var p = container is TableCell cell ? CellPrefix(cell) :
-                container is SdtContentBlock inner ? SdtPrefix(inner) : "";
-        return p.Length == 0 ? $"p{index}" : $"{p}.{index}";
-    }
-
-    /// <summary>
-    /// A cell prefix is the path of its table followed by the row and column. The cell at row 2,
-    /// column 1 of body table p3 gives "p3.2.1".
-    /// </summary>
-    private static string CellPrefix(TableCell cell)
-    {
-        var row = cell.Ancestors<TableRow>().FirstOrDefault();
-        var table = row?.Ancestors<Table>().FirstOrDefault();
-        if (row == null || table == null || table.Parent == null) return "";
-        int c = DocReader.TableCells(row).ToList().IndexOf(cell);
-        int r = DocReader.TableRows(table).ToList().IndexOf(row);
-        // The table position counts all siblings, as in Apply, so the prefix matches the table's
-        // own id.
-        int p = table.Parent.ChildElements.ToList().IndexOf(table);
-        var inner = table.Parent is TableCell parentCell ? CellPrefix(parentCell) :
-                    table.Parent is SdtContentBlock sdt ? SdtPrefix(sdt) : "";
-        var container = inner.Length == 0 ? $"p{p}" : $"{inner}.{p}";
-        return $"{container}.{r}.{c}";
     }
 
     // ------------------------------------------------------------------

@@ -33,7 +33,7 @@ public sealed class DocTests : IDisposable
             new Table(new TableProperties(), new TableGrid(new GridColumn { Width = "2000" }, new GridColumn { Width = "2000" }),
                 new TableRow(
                     new TableCell(new Paragraph(new Run(new Text("Celula A1")))),
-                    new TableCell(new Paragraph(new Run(new Text("Celula B1"))))))));
+                    new TableCell(new SdtBlock(new SdtContentBlock(new Paragraph(new Run(new Text("Celula B1"))))))))));
         main.Document.Save();
         return path;
     }
