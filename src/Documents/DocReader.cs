@@ -32,13 +32,14 @@ public static class DocReader
         // Body blocks belong to the main part, so both the numbering and style lookup part and the
         // part used for image relationships are the main document part.
         doc.Blocks = ReadBlocks(body, "", unsupported, word.MainDocumentPart!, word.MainDocumentPart!);
-        doc.Unsupported = unsupported.ToList();
         doc.Page = ReadPage(body);
         // The section properties that are a direct child of the body describe the last section;
         // only those supply the header, the footer and the page.
         var section = body.Elements<Wordprocessing.SectionProperties>().LastOrDefault();
         doc.Header = ReadHeaderFooter(word.MainDocumentPart, section, true, unsupported);
         doc.Footer = ReadHeaderFooter(word.MainDocumentPart, section, false, unsupported);
+        // Taken after the header and footer, so the list names what the notice names.
+        doc.Unsupported = unsupported.ToList();
         ReadStyles(word, doc);
         ApplyGrid(doc);
 
@@ -264,7 +265,10 @@ public static class DocReader
                 {
                     // Id-ul celulei, stabil la fel ca la paragrafe.
                     Blocks = ReadBlocks(cell, $"{id}.{rowIndex}.{cellIndex}", unsupported, part, owner),
-                    Width = properties?.TableCellWidth?.Type?.Value == Wordprocessing.TableWidthUnitValues.Pct ? null : TwipsToCm(properties?.TableCellWidth?.Width?.Value),
+                    // A percentage width goes to WidthPercent, and an automatic one is no width at all.
+                    Width = properties?.TableCellWidth?.Type?.Value == Wordprocessing.TableWidthUnitValues.Pct
+                            || properties?.TableCellWidth?.Type?.Value == Wordprocessing.TableWidthUnitValues.Auto
+                        ? null : TwipsToCm(properties?.TableCellWidth?.Width?.Value),
                     WidthPercent = PercentWidth(properties?.TableCellWidth?.Type?.Value, properties?.TableCellWidth?.Width?.Value),
                     Span = properties?.GridSpan?.Val?.Value is > 1 and var span ? span : null,
                     VerticalMerge = merge,
@@ -838,10 +842,10 @@ public static class DocReader
         if (properties.GetFirstChild<Wordprocessing.Color>()?.Val?.Value is { Length: > 0 } color && color != "auto") format.Color = "#" + color.TrimStart('#');
     }
 
-    private sealed record ListLevelInfo(string Kind, string? Format, int? Start, string? Text, double? Indent, double? FirstLine);
+    internal sealed record ListLevelInfo(string Kind, string? Format, int? Start, string? Text, double? Indent, double? FirstLine);
 
     /// <summary>Tipul și formatul unui nivel — abstrct, cu suprascrierea instanței.</summary>
-    private static ListLevelInfo ListLevelOf(Wordprocessing.NumberingProperties numbering, int wanted, DocumentFormat.OpenXml.Packaging.MainDocumentPart? part)
+    internal static ListLevelInfo ListLevelOf(Wordprocessing.NumberingProperties numbering, int wanted, DocumentFormat.OpenXml.Packaging.MainDocumentPart? part)
     {
         try
         {

@@ -14,13 +14,12 @@ public static class DocSignature
 {
     public static string Of(DocBlock block)
     {
-        // Tables key only on their cells' blocks, flattened row by row with "~"; the row and cell
-        // grid itself is not in the key, so tables holding the same blocks in a different
-        // arrangement share one key.
+        // Tables key on their cells' blocks, joined with "~" within a cell, "¤" between cells and
+        // "¶" between rows, so the same blocks in another grid give another key.
         if (block.Kind == "table")
         {
-            var cells = block.Rows?.SelectMany(r => r) ?? Enumerable.Empty<DocCell>();
-            var inner = string.Join("~", cells.SelectMany(c => c.Blocks).Select(Of));
+            var rows = block.Rows?.Select(r => string.Join("¤", r.Select(c => string.Join("~", c.Blocks.Select(Of))))) ?? Enumerable.Empty<string>();
+            var inner = string.Join("¶", rows);
             return $"T:{inner}";
         }
 

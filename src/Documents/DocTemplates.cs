@@ -119,12 +119,13 @@ public static partial class DocTemplates
         if (!force && installed == current && !missing)
             return;
 
+        var skipped = false;
         foreach (var brand in Brands)
         {
             // A template file that cannot be written, for example one open in Word, is skipped so
-            // the other brands are still built.
+            // the other brands are still built, and the marker is left for the next run to retry.
             try { Build(brand, Path.Combine(Folder, brand.Name + ".docx")); }
-            catch (IOException) { }
+            catch (IOException) { skipped = true; }
         }
 
         File.WriteAllText(Path.Combine(Folder, "CITESTE-MA.txt"),
@@ -134,7 +135,7 @@ public static partial class DocTemplates
             "De acolo apare in SelraRel langa cele patru marci si nu se atinge nimeni de el.\r\n",
             System.Text.Encoding.UTF8);
         // The marker is written last, so a run that failed before this point is retried next time.
-        File.WriteAllText(marker, current);
+        if (!skipped) File.WriteAllText(marker, current);
     }
 
     private static void Build(Brand brand, string path)
@@ -462,6 +463,8 @@ public static partial class DocTemplates
             {
                 target.Top = pageMargin.Top;
                 target.Bottom = pageMargin.Bottom;
+                target.Left = pageMargin.Left;
+                target.Right = pageMargin.Right;
                 target.Header = pageMargin.Header;
                 target.Footer = pageMargin.Footer;
             }

@@ -17,6 +17,12 @@ namespace SelraRel.Documents;
 // păstrează neatinse.
 public static partial class DocWriter
 {
+    /// <summary>Ultimul id de desen dat în salvarea în curs. Desenele noi primesc id înainte să
+    /// fie atașate, așa că numărarea celor din document le-ar da tuturor același id; se ține pe
+    /// fir, ca fonturile temei din DocReader.</summary>
+    [ThreadStatic]
+    private static uint _lastDrawingId;
+
     // "images": imaginile noi inserate în editor, după cheia din execuția care le cere.
     public static void Write(string path, DocDocument edited, DocDocument? original, string sourcePath,
         IReadOnlyDictionary<string, PendingImage>? images = null)
@@ -36,6 +42,8 @@ public static partial class DocWriter
         {
             var body = word.MainDocumentPart?.Document?.Body ??
                        throw new InvalidOperationException("Documentul nu are corp.");
+            // New drawings are numbered on from the count of those already in the main document.
+            _lastDrawingId = (uint)body.Descendants<DrawingWordprocessing.DocProperties>().Count();
 
             // Original blocks by id, including the ones nested in table cells. A block whose
             // signature matches its original entry is left as it is in the file.
@@ -121,6 +129,8 @@ public static partial class DocWriter
             // The trailing "." keeps the control p1 from claiming the blocks of p10.
             var inSdt = blocks.Where(b => b.Id.StartsWith(sdtId + ".", StringComparison.Ordinal)).ToList();
             if (inSdt.Count > 0) Apply(sdtContent, inSdt, originalById, word, images, sdtId);
+            // A control whose blocks as read were all deleted goes with them.
+            else if (originalById.Keys.Any(k => k.StartsWith(sdtId + ".", StringComparison.Ordinal))) sdtContent.Parent!.Remove();
         }
         // Blocks routed into a content control are dropped from this list. Otherwise they would
         // not match any element here and would be inserted a second time as new paragraphs.
@@ -142,8 +152,13 @@ public static partial class DocWriter
             el.Remove();
         }
 
-        // Elementul pe care se inserează noile paragrafe.
-        OpenXmlElement? anchor = null;
+        // The part that holds the container, body or header or footer: new images go in its
+        // relationships, since that is where their embed ids are resolved.
+        var owner = (container as OpenXmlPartRootElement ?? container.Ancestors<OpenXmlPartRootElement>().First()).OpenXmlPart!;
+
+        // Elementul pe care se inserează noile paragrafe. Într-o celulă, primul vine după
+        // proprietățile ei, pe care schema le vrea primele.
+        OpenXmlElement? anchor = (container as TableCell)?.TableCellProperties;
 
         // Blocks are walked in model order. Each new element goes right after the last kept or
         // inserted one, so it lands between its neighbours.
@@ -157,7 +172,7 @@ public static partial class DocWriter
                     // rewritten. An unchanged one keeps its runs exactly as they were in the file.
                     var old = originalById.GetValueOrDefault(block.Id);
                     if (old == null || DocSignature.Of(old) != DocSignature.Of(block))
-                        UpdateParagraph(p, block, word, images);
+                        UpdateParagraph(p, block, word, owner, images);
                 }
                 else if (el is Table tbl && block.Rows != null)
                 {
@@ -169,7 +184,7 @@ public static partial class DocWriter
             else if (block.Kind == "table")
             {
                 // A new table built from the model, with its own borders and equal column widths.
-                var table = NewTable(block, word, images);
+                var table = NewTable(block, word, owner, images);
                 if (anchor != null) anchor.InsertAfterSelf(table);
                 else container.PrependChild(table);
                 anchor = table;
@@ -178,7 +193,7 @@ public static partial class DocWriter
             {
                 // A new paragraph copies the paragraph properties of the element before it, if
                 // that element is a paragraph.
-                var p = NewParagraph(block, anchor as Paragraph, word, images);
+                var p = NewParagraph(block, anchor as Paragraph, word, owner, images);
                 if (anchor != null) anchor.InsertAfterSelf(p);
                 else container.PrependChild(p);
                 anchor = p;
@@ -208,7 +223,7 @@ public static partial class DocWriter
     // Un paragraf existent
     // ------------------------------------------------------------------
 
-    private static void UpdateParagraph(Paragraph paragraph, DocBlock block, WordprocessingDocument word,
+    private static void UpdateParagraph(Paragraph paragraph, DocBlock block, WordprocessingDocument word, OpenXmlPart owner,
         IReadOnlyDictionary<string, PendingImage>? images)
     {
         // Proprietățile de paragraf.
@@ -255,9 +270,10 @@ public static partial class DocWriter
             .Select(r => r.RunProperties?.CloneNode(true) as RunProperties)
             .ToList();
 
-        // Se scot execuțiile și hyperlink-urile.
+        // Se scot execuțiile, hyperlink-urile și controalele de conținut din rând; textul lor e
+        // în model și se scrie din nou mai jos.
         foreach (var child in paragraph.ChildElements.Where(e =>
-                     e is Run || e is Hyperlink).ToList())
+                     e is Run || e is Hyperlink || e is SdtRun).ToList())
             child.Remove();
 
         // A TOC paragraph keeps its paragraph properties, but its runs become the field. Text runs
@@ -277,7 +293,7 @@ public static partial class DocWriter
             // falls through to the cases below.
             if (!string.IsNullOrEmpty(run.NewImage) && images != null && images.TryGetValue(run.NewImage!, out var image))
             {
-                paragraph.AppendChild(BuildImageRun(word, image, run));
+                paragraph.AppendChild(BuildImageRun(owner, image, run));
             }
             else if (!string.IsNullOrEmpty(run.Opaque))
             {
@@ -320,8 +336,8 @@ public static partial class DocWriter
     private static string? TwipsText(double? cm)
         => cm.HasValue ? ((int)Math.Round(cm.Value / 2.54 * 1440.0)).ToString() : null;
 
-    // Listele. O numerotare existentă se păstrează și i se actualizează doar nivelul;
-    // paragrafele fără numerotare primesc una definită de editor, pentru buline sau numere.
+    // Listele. O numerotare existentă de același fel se păstrează și i se actualizează doar
+    // nivelul; celelalte paragrafe primesc una definită de editor, pentru buline sau numere.
     private static void ApplyList(ParagraphProperties properties, DocBlock block, WordprocessingDocument word)
     {
         // Any other list kind, null included, removes the numbering from the paragraph.
@@ -334,8 +350,9 @@ public static partial class DocWriter
         // Negative levels are clamped to 0. This definition only defines levels 0 to 2.
         int numberedLevel = Math.Max(0, block.ListLevel ?? 0);
         int? existing = level?.NumberingId?.Val?.Value;
-        // A paragraph that already has numbering keeps its own list and only gets the new level.
-        if (existing is > 0)
+        // A paragraph that already has numbering of the kind the reader saw in it keeps its own list
+        // and only gets the new level; a switch between bullets and numbers takes the editor's list.
+        if (existing is > 0 && DocReader.ListLevelOf(level!, level!.NumberingLevelReference?.Val?.Value ?? 0, word.MainDocumentPart).Kind == block.ListKind)
         {
             level!.NumberingLevelReference ??= new NumberingLevelReference();
             level.NumberingLevelReference.Val = numberedLevel;
@@ -394,18 +411,20 @@ public static partial class DocWriter
     // Elemente noi
     // ------------------------------------------------------------------
 
-    private static Paragraph NewParagraph(DocBlock block, Paragraph? previous, WordprocessingDocument word,
+    private static Paragraph NewParagraph(DocBlock block, Paragraph? previous, WordprocessingDocument word, OpenXmlPart owner,
         IReadOnlyDictionary<string, PendingImage>? images)
     {
         var p = new Paragraph();
-        // Formatul se preia de la paragraful precedent.
+        // Formatul se preia de la paragraful precedent, fără sfârșitul de secțiune pe care
+        // acesta îl poate purta.
         var props = previous?.ParagraphProperties?.CloneNode(true) as ParagraphProperties;
+        props?.SectionProperties?.Remove();
         if (props != null) p.AppendChild(props);
-        UpdateParagraph(p, block, word, images);
+        UpdateParagraph(p, block, word, owner, images);
         return p;
     }
 
-    private static Table NewTable(DocBlock block, WordprocessingDocument word, IReadOnlyDictionary<string, PendingImage>? images)
+    private static Table NewTable(DocBlock block, WordprocessingDocument word, OpenXmlPart owner, IReadOnlyDictionary<string, PendingImage>? images)
     {
         var tproperties = new TableProperties(
             new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
@@ -442,7 +461,7 @@ public static partial class DocWriter
                 foreach (var b in cellBlock.Blocks)
                 {
                     var p = new Paragraph();
-                    UpdateParagraph(p, b, word, images);
+                    UpdateParagraph(p, b, word, owner, images);
                     cell.AppendChild(p);
                 }
                 // A cell with no blocks still needs one paragraph to be valid.
@@ -846,20 +865,19 @@ public static partial class DocWriter
         else position.AppendChild(new DrawingWordprocessing.PositionOffset { Text = emu.ToString() });
     }
 
-    private static Run BuildImageRun(WordprocessingDocument word, PendingImage image, DocRun run)
+    private static Run BuildImageRun(OpenXmlPart owner, PendingImage image, DocRun run)
     {
-        var mainPart = word.MainDocumentPart!;
         // Unknown content types are stored as a PNG part.
-        var imagePart = mainPart.AddImagePart(ImagePartTypeOf(image.ContentType));
+        var imagePart = owner.AddNewPart<ImagePart>(ImagePartTypeOf(image.ContentType).ContentType);
         using (var stream = imagePart.GetStream(FileMode.Create)) stream.Write(image.Bytes, 0, image.Bytes.Length);
-        string relationshipId = mainPart.GetIdOfPart(imagePart);
+        string relationshipId = owner.GetIdOfPart(imagePart);
         // A size from the editor wins; otherwise the image's own size in points is used.
         double widthPt = run.ImageWidth is > 0 ? run.ImageWidth.Value : image.WidthPt;
         double heightPt = run.ImageHeight is > 0 ? run.ImageHeight.Value : image.HeightPt;
         long cx = (long)Math.Round(widthPt * 12700d), cy = (long)Math.Round(heightPt * 12700d);
-        // docPr ids are numbered from the count of those already in the main document, so the new
-        // one follows them.
-        uint id = (uint)(mainPart.Document!.Descendants<DrawingWordprocessing.DocProperties>().Count() + 1);
+        // docPr ids follow the count of those in the main document when the save began, one more
+        // for each new drawing.
+        uint id = ++_lastDrawingId;
         var drawing = new Drawing(new DrawingWordprocessing.Inline(
             new DrawingWordprocessing.Extent { Cx = cx, Cy = cy },
             new DrawingWordprocessing.DocProperties { Id = id, Name = $"Imagine {id}" },
@@ -944,7 +962,7 @@ public static partial class DocWriter
         if (edited == null) return;
         // A header or footer that is empty in the editor and did not exist in the original
         // is not created.
-        bool allEmpty = edited.All(b => (b.Runs ?? new()).All(r => r.Text.Length == 0 && r.Opaque == null));
+        bool allEmpty = edited.All(b => (b.Runs ?? new()).All(r => r.Text.Length == 0 && r.Opaque == null && r.NewImage == null));
         // An empty header or footer is still applied when the original had one, so its content can
         // be cleared.
         if (original == null && allEmpty) return;

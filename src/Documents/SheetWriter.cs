@@ -27,10 +27,11 @@ public static class SheetWriter
             WriteXlsx(path, wb);
     }
 
-    /// Save-As target for a source sheet: there is no legacy binary .xls output, so that
-    /// one case gets a new .xlsx name. Every other format keeps its own extension.
+    /// Save-As target for a source sheet: there is no legacy binary .xls output, and the workbook
+    /// is rebuilt without the macros of an .xlsm, so those two get a new .xlsx name. Every other
+    /// format keeps its own extension.
     public static string TargetPath(string sourcePath) =>
-        Path.GetExtension(sourcePath).Equals(".xls", StringComparison.OrdinalIgnoreCase)
+        Path.GetExtension(sourcePath).ToLowerInvariant() is ".xls" or ".xlsm"
             ? Path.ChangeExtension(sourcePath, ".xlsx")
             : sourcePath;
 

@@ -189,9 +189,11 @@ public sealed class SheetTests : IDisposable
     }
 
     [Fact]
-    public void An_xls_is_saved_as_xlsx()
+    public void An_xls_or_xlsm_is_saved_as_xlsx()
     {
         Assert.Equal(PathOf("vechi.xlsx"), SheetWriter.TargetPath(PathOf("vechi.xls")));
+        // The workbook is rebuilt without macros, so a macro-enabled file is not written over.
+        Assert.Equal(PathOf("macro.xlsx"), SheetWriter.TargetPath(PathOf("macro.xlsm")));
         Assert.Equal(PathOf("a.csv"), SheetWriter.TargetPath(PathOf("a.csv")));
     }
 
