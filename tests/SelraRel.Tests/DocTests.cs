@@ -170,7 +170,7 @@ public sealed class DocTests : IDisposable
     }
 
     [Fact]
-    public void Run_signatures_follow_formatting_and_merging_keeps_special_runs_apart()
+    public void Signatures_follow_formatting_and_table_grids_and_merging_keeps_special_runs_apart()
     {
         var plain = new DocRun { Text = "a" };
         Assert.NotEqual(plain.Signature(), new DocRun { Text = "a", Bold = true }.Signature());
