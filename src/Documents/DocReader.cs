@@ -12,7 +12,7 @@ public static class DocReader
     private const long MaxInlineImage = 8 * 1024 * 1024;
 
     /// <summary>Rezolvarea fonturilor de tema ține de fișier; stocată pe fir,
-    /// ca să nu trecem stilurile prin toței metodele care o folosesc.</summary>
+    /// ca să nu trecem stilurile prin toate metodele care o folosesc.</summary>
     [ThreadStatic]
     private static (string? Major, string? Minor) _themeFonts;
 
@@ -112,11 +112,10 @@ public static class DocReader
             var element = target is DocumentFormat.OpenXml.Packaging.HeaderPart h ? h.Header
                         : target is DocumentFormat.OpenXml.Packaging.FooterPart f ? f.Footer
                         : (DocumentFormat.OpenXml.OpenXmlCompositeElement?)null;
-            var owner = part.GetPartById(id);
             // Images in a header or footer are resolved through the header or footer part's own
             // relationships. Passing that part as the owner keeps their ids from being looked up
             // in the main document.
-            return element is null ? null : ReadBlocks(element, "", unsupported, part, owner);
+            return element is null ? null : ReadBlocks(element, "", unsupported, part, target);
         }
         catch { return null; }
     }
@@ -304,7 +303,7 @@ public static class DocReader
             Indent = TwipsToCm(properties?.TableIndentation?.Width?.Value.ToString()),
             Width = properties?.TableWidth?.Type?.Value == Wordprocessing.TableWidthUnitValues.Dxa
                 ? TwipsToCm(properties.TableWidth.Width?.Value) : null,
-            // Tabelele „fexibile"
+            // Tabelele „flexibile"
             WidthPercent = PercentWidth(properties?.TableWidth?.Type?.Value, properties?.TableWidth?.Width?.Value),
             CellPadding = CellMargins(defaultPadding)
         };
@@ -321,7 +320,7 @@ public static class DocReader
         // Some files write the percentage directly, like "50%", so the value is used as it is.
         if (value.EndsWith('%'))
             return double.TryParse(value[..^1], NumberStyles.Any, CultureInfo.InvariantCulture, out var plain) ? Math.Round(plain, 2) : null;
-        // Fifticimi de procent: 5000 = 100% — altfel tabelul ar fi indoit.
+        // Cincizecimi de procent: 5000 = 100% — altfel tabelul ar fi indoit.
         return double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var fifths) ? Math.Round(fifths / 50.0, 2) : null;
     }
 
@@ -337,7 +336,7 @@ public static class DocReader
     {
         double Val(string[] names, int index, double fallback)
         {
-            var child = (margins?.ChildElements as IEnumerable<DocumentFormat.OpenXml.OpenXmlElement>)?.FirstOrDefault(e => names.Contains(e.LocalName));
+            var child = margins?.ChildElements.FirstOrDefault(e => names.Contains(e.LocalName));
             var raw = child?.GetAttributes().FirstOrDefault(a => a.LocalName == "w").Value;
             // Only the "w" attribute is read; a child without a parseable integer (e.g. one whose
             // type is a percentage) falls back to the table's padding, then the built-in default.
@@ -355,7 +354,7 @@ public static class DocReader
     /// <summary>Înăltimea cerută a rândului (atExact sau atLeast).</summary>
     private static double? RowHeight(Wordprocessing.TableRow row)
         => row.TableRowProperties?.GetFirstChild<Wordprocessing.TableRowHeight>()?.Val?.Value is { } height
-            ? Math.Round(height / 1440.0 * 2.54, 2) : null;
+            ? Cm(height) : null;
 
     private static int MergeHeight(List<Wordprocessing.TableRow> rows, int rowIndex, int cellIndex)
     {
@@ -370,7 +369,7 @@ public static class DocReader
             if (vMerge == null || vMerge.Val?.Value == Wordprocessing.MergedCellValues.Restart) break;
             span++;
         }
-        return span > 1 ? span : 1;
+        return span;
     }
 
     private static string? VerticalAlignOf(Wordprocessing.TableCellProperties? properties) => properties?.TableCellVerticalAlignment?.Val?.Value is { } value
@@ -568,14 +567,14 @@ public static class DocReader
             if (run.Descendants<DrawingWord.Anchor>().FirstOrDefault() is { } anchor)
             {
                 // Poziția imaginii ancorate, în puncte.
-                var anchored = anchor.HorizontalPosition;
-                var anchoredY = anchor.VerticalPosition;
+                var horizontal = anchor.HorizontalPosition;
+                var vertical = anchor.VerticalPosition;
                 // The offset is read only when it is given as a number. A position defined by
                 // alignment leaves the coordinate at 0 below.
-                if (long.TryParse(anchored?.PositionOffset?.Text, out var ex))
-                    into.ImageX = Math.Round(ex / 12700.0, 1);
-                if (long.TryParse(anchoredY?.PositionOffset?.Text, out var ey))
-                    into.ImageY = Math.Round(ey / 12700.0, 1);
+                if (long.TryParse(horizontal?.PositionOffset?.Text, out var offsetX))
+                    into.ImageX = Math.Round(offsetX / 12700.0, 1);
+                if (long.TryParse(vertical?.PositionOffset?.Text, out var offsetY))
+                    into.ImageY = Math.Round(offsetY / 12700.0, 1);
                 if (anchor.BehindDoc?.Value == true) into.Behind = true;
                 // Through wrapping is shown as tight. An anchor with no wrap element sits behind
                 // or in front of the text, depending on behindDoc.
@@ -705,9 +704,9 @@ public static class DocReader
         {
             var styles = word.MainDocumentPart?.StyleDefinitionsPart?.Styles;
             var defaults = new DocStyleFormat { DefaultTab = DefaultTabOf(word) };
-        // The theme fonts are refreshed here so that resolving styles does not depend on what was
-        // left on the thread.
-        _themeFonts = ThemeFonts(word);
+            // The theme fonts are refreshed here so that resolving styles does not depend on what
+            // was left on the thread.
+            _themeFonts = ThemeFonts(word);
             if (styles?.DocDefaults is { } docDefaults)
             {
                 ApplyParagraphProperties(defaults, docDefaults.ParagraphPropertiesDefault?.ParagraphPropertiesBaseStyle);
@@ -844,7 +843,7 @@ public static class DocReader
 
     internal sealed record ListLevelInfo(string Kind, string? Format, int? Start, string? Text, double? Indent, double? FirstLine);
 
-    /// <summary>Tipul și formatul unui nivel — abstrct, cu suprascrierea instanței.</summary>
+    /// <summary>Tipul și formatul unui nivel — abstract, cu suprascrierea instanței.</summary>
     internal static ListLevelInfo ListLevelOf(Wordprocessing.NumberingProperties numbering, int wanted, DocumentFormat.OpenXml.Packaging.MainDocumentPart? part)
     {
         try
@@ -857,8 +856,8 @@ public static class DocReader
             // Instanța trimite la abstractNum; suprascrierea nivelului din instanță are prioritate.
             var instance = definition.Elements<Wordprocessing.NumberingInstance>().FirstOrDefault(n => n.NumberID?.Value == numberId);
             var abstractId = instance?.AbstractNumId?.Val?.Value;
-            var abstract_ = definition.Elements<Wordprocessing.AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId);
-            var level = abstract_?.Elements<Wordprocessing.Level>().FirstOrDefault(l => l.LevelIndex?.Value == wanted);
+            var abstractNum = definition.Elements<Wordprocessing.AbstractNum>().FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId);
+            var level = abstractNum?.Elements<Wordprocessing.Level>().FirstOrDefault(l => l.LevelIndex?.Value == wanted);
             var over = instance?.Elements<Wordprocessing.LevelOverride>().FirstOrDefault(o => o.LevelIndex?.Value == wanted);
             // A level defined in an instance override replaces the abstract level entirely, and
             // its start override wins over the level's own start value.
