@@ -265,7 +265,7 @@ public static partial class DocWriter
 
         // Formatul execuțiilor de text existente, în ordine; execuțiile noi îl
         // preiau pe poziție. Dacă paragraful nu avea deloc text, se folosește stilul.
-        var firstRun = paragraph.Elements<Run>()
+        var templates = paragraph.Elements<Run>()
             .Where(r => !r.Descendants<Drawing>().Any())
             .Select(r => r.RunProperties?.CloneNode(true) as RunProperties)
             .ToList();
@@ -291,7 +291,7 @@ public static partial class DocWriter
             var run = runs[i];
             // A new image is written only when its key is in the images map; otherwise the run
             // falls through to the cases below.
-            if (!string.IsNullOrEmpty(run.NewImage) && images != null && images.TryGetValue(run.NewImage!, out var image))
+            if (!string.IsNullOrEmpty(run.NewImage) && images != null && images.TryGetValue(run.NewImage, out var image))
             {
                 paragraph.AppendChild(BuildImageRun(owner, image, run));
             }
@@ -322,8 +322,8 @@ public static partial class DocWriter
                 // The run at position i takes the format of the original text run at the same
                 // position. Extra runs reuse the last one. For example, with 2 templates, runs 0,
                 // 1 and 2 use templates 0, 1 and 1.
-                RunProperties? template = firstRun.Count > 0
-                    ? (RunProperties?)firstRun[Math.Min(i, firstRun.Count - 1)]?.CloneNode(true)
+                RunProperties? template = templates.Count > 0
+                    ? (RunProperties?)templates[Math.Min(i, templates.Count - 1)]?.CloneNode(true)
                     : null;
                 paragraph.AppendChild(BuildRun(run, template));
             }
@@ -346,16 +346,16 @@ public static partial class DocWriter
             properties.NumberingProperties?.Remove();
             return;
         }
-        var level = properties.NumberingProperties;
+        var numbering = properties.NumberingProperties;
         // Negative levels are clamped to 0. This definition only defines levels 0 to 2.
         int numberedLevel = Math.Max(0, block.ListLevel ?? 0);
-        int? existing = level?.NumberingId?.Val?.Value;
+        int? existing = numbering?.NumberingId?.Val?.Value;
         // A paragraph that already has numbering of the kind the reader saw in it keeps its own list
         // and only gets the new level; a switch between bullets and numbers takes the editor's list.
-        if (existing is > 0 && DocReader.ListLevelOf(level!, level!.NumberingLevelReference?.Val?.Value ?? 0, word.MainDocumentPart).Kind == block.ListKind)
+        if (existing is > 0 && DocReader.ListLevelOf(numbering!, numbering!.NumberingLevelReference?.Val?.Value ?? 0, word.MainDocumentPart).Kind == block.ListKind)
         {
-            level!.NumberingLevelReference ??= new NumberingLevelReference();
-            level.NumberingLevelReference.Val = numberedLevel;
+            numbering.NumberingLevelReference ??= new NumberingLevelReference();
+            numbering.NumberingLevelReference.Val = numberedLevel;
             return;
         }
         // Paragraphs newly made into a list share one fixed list per kind, so all bullets continue
@@ -426,7 +426,7 @@ public static partial class DocWriter
 
     private static Table NewTable(DocBlock block, WordprocessingDocument word, OpenXmlPart owner, IReadOnlyDictionary<string, PendingImage>? images)
     {
-        var tproperties = new TableProperties(
+        var tableProperties = new TableProperties(
             new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
             new TableBorders(
                 new TopBorder { Val = BorderValues.Single, Size = 4 },
@@ -436,7 +436,7 @@ public static partial class DocWriter
                 new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4 },
                 new InsideVerticalBorder { Val = BorderValues.Single, Size = 4 }));
 
-        var table = new Table(tproperties);
+        var table = new Table(tableProperties);
         // The column count is the widest row. A block with no rows still gets one grid column.
         int columns = Math.Max(1, block.Rows == null ? 1 : block.Rows.Max(r => r.Count));
         // Example with no section properties: 11906 − 1440 − 1440 = 9026 twips, so each of 3
@@ -510,7 +510,7 @@ public static partial class DocWriter
         }
         // For each toggle, null removes the explicit value so the style decides, and false writes
         // an explicit off that overrides a bold style.
-        Set(props, run.Bold);
+        SetBold(props, run.Bold);
         SetItalic(props, run.Italic);
         SetUnderline(props, run.Underline);
         SetStrike(props, run.Strike);
@@ -527,7 +527,7 @@ public static partial class DocWriter
         {
             props.Color ??= new Color();
             // OOXML colours are hex without "#": "#FF0000" becomes "FF0000".
-            props.Color.Val = run.Color!.TrimStart('#');
+            props.Color.Val = run.Color.TrimStart('#');
         }
         if (!string.IsNullOrEmpty(run.Font))
         {
@@ -562,7 +562,7 @@ public static partial class DocWriter
         return r;
     }
 
-    private static void Set(RunProperties p, bool? on)
+    private static void SetBold(RunProperties p, bool? on)
     {
         if (on == null) { p.Bold?.Remove(); return; }
         p.Bold ??= new Bold();
@@ -605,7 +605,7 @@ public static partial class DocWriter
         }
     }
 
-    private static void SetVerticalAlign(RunProperties p, string mode)
+    private static void SetVerticalAlign(RunProperties p, string? mode)
     {
         if (mode == "sub" || mode == "super")
         {
