@@ -61,14 +61,14 @@ public static partial class DocTemplates
     /// </summary>
     public static List<TemplateInfo> List()
     {
-        var libar = new List<TemplateInfo>();
+        var templates = new List<TemplateInfo>();
 
         foreach (var brand in Brands)
         {
             var path = Path.Combine(Folder, brand.Name + ".docx");
             if (File.Exists(path))
             {
-                libar.Add(new TemplateInfo
+                templates.Add(new TemplateInfo
                 {
                     Id = brand.Id, Name = brand.Name, Path = path,
                     BuiltIn = true, Color = "#" + (brand.Band ?? brand.Rule), Home = brand.OnHome
@@ -87,7 +87,7 @@ public static partial class DocTemplates
                     var name = Path.GetFileNameWithoutExtension(path);
                     // Names starting with '~' are Word's lock files for open documents.
                     if (name.StartsWith('~')) continue;
-                    libar.Add(new TemplateInfo
+                    templates.Add(new TemplateInfo
                     {
                         Id = "share:" + name, Name = name, Path = path, BuiltIn = false
                     });
@@ -97,7 +97,7 @@ public static partial class DocTemplates
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
 
-        return libar;
+        return templates;
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public static partial class DocTemplates
         File.WriteAllText(Path.Combine(Folder, "CITESTE-MA.txt"),
             "Sabloanele din dosarul acesta sunt generate de SelraRel si se rescriu\r\n" +
             "la fiecare versiune noua. Daca vrei un sablon al tau, pune-l pe share:\r\n" +
-            @"\\files.example\selrarel\sabloane" + "\r\n" +
+            ShareFolder + "\r\n" +
             "De acolo apare in SelraRel langa cele patru marci si nu se atinge nimeni de el.\r\n",
             System.Text.Encoding.UTF8);
         // The marker is written last, so a run that failed before this point is retried next time.
@@ -165,7 +165,7 @@ public static partial class DocTemplates
         // A brand with a coloured band gets a header distance of 0, so the band starts at the top
         // edge of the page. The top margin is raised to 3.2 cm so body text stays below the taller
         // band row.
-        var noOverlap = brand.Band is not null;
+        var band = brand.Band is not null;
 
         body.AppendChild(new SectionProperties(
             new HeaderReference { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(headerPart) },
@@ -173,11 +173,11 @@ public static partial class DocTemplates
             new PageSize { Width = (uint)Twips(21), Height = (uint)Twips(29.7) },
             new PageMargin
             {
-                Top = (int)Twips(noOverlap ? 3.2 : 3.0),
-                Bottom = (int)Twips(2.2),
+                Top = Twips(band ? 3.2 : 3.0),
+                Bottom = Twips(2.2),
                 Left = (uint)Twips(2.54),
                 Right = (uint)Twips(2.54),
-                Header = (uint)(noOverlap ? 0 : Twips(0.9)),
+                Header = (uint)(band ? 0 : Twips(0.9)),
                 Footer = (uint)Twips(1)
             }));
 
@@ -319,11 +319,11 @@ public static partial class DocTemplates
     {
         // On a band, every line is white. Otherwise the first line takes the brand rule colour and
         // the others are grey.
-        bool noOverlap = brand.Band is not null;
+        bool band = brand.Band is not null;
 
         var run = new W.RunProperties(new RunFonts { Ascii = "Calibri", HighAnsi = "Calibri" });
         if (first) run.AppendChild(new Bold());
-        run.AppendChild(new Color { Val = noOverlap ? "FFFFFF" : first ? brand.Rule : Gri });
+        run.AppendChild(new Color { Val = band ? "FFFFFF" : first ? brand.Rule : Gri });
         // Font sizes are in half-points: 18 is 9 pt for the company line and 15 is 7.5 pt for the
         // rest.
         run.AppendChild(new FontSize { Val = first ? "18" : "15" });
@@ -347,7 +347,7 @@ public static partial class DocTemplates
             new FontSize { Val = "14" });
         // An Open XML element can have only one parent, so every run gets its own copy of the
         // properties.
-        System.Func<W.RunProperties> r = () => (W.RunProperties)styled.CloneNode(true);
+        Func<W.RunProperties> style = () => (W.RunProperties)styled.CloneNode(true);
 
         root.AppendChild(new W.Paragraph(
             new W.ParagraphProperties(
@@ -357,30 +357,30 @@ public static partial class DocTemplates
                 }),
                 new SpacingBetweenLines { Before = "80", After = "0", Line = "200", LineRule = LineSpacingRuleValues.Exact },
                 new Justification { Val = JustificationValues.Center }),
-            new W.Run(r.Invoke(), new W.Text(Legal1) { Space = SpaceProcessingModeValues.Preserve }),
-            new W.Run(r.Invoke(), new W.Break()),
-            new W.Run(r.Invoke(), new W.Text(Legal2) { Space = SpaceProcessingModeValues.Preserve })));
+            new W.Run(style(), new W.Text(Legal1) { Space = SpaceProcessingModeValues.Preserve }),
+            new W.Run(style(), new W.Break()),
+            new W.Run(style(), new W.Text(Legal2) { Space = SpaceProcessingModeValues.Preserve })));
 
         var page = new W.Paragraph(
             new W.ParagraphProperties(
                 new SpacingBetweenLines { Before = "40", After = "0", Line = "200", LineRule = LineSpacingRuleValues.Exact },
                 new Justification { Val = JustificationValues.Right }),
-            new W.Run(r.Invoke(), new W.Text("Pagina ") { Space = SpaceProcessingModeValues.Preserve }));
+            new W.Run(style(), new W.Text("Pagina ") { Space = SpaceProcessingModeValues.Preserve }));
         // The "1" is only the shown result until Word updates the PAGE and NUMPAGES fields. The
         // five runs must stay in the order begin, code, separate, result, end.
-        foreach (var run in Field("PAGE", "1", r)) page.AppendChild(run);
-        page.AppendChild(new W.Run(r.Invoke(), new W.Text(" din ") { Space = SpaceProcessingModeValues.Preserve }));
-        foreach (var run in Field("NUMPAGES", "1", r)) page.AppendChild(run);
+        foreach (var run in Field("PAGE", "1", style)) page.AppendChild(run);
+        page.AppendChild(new W.Run(style(), new W.Text(" din ") { Space = SpaceProcessingModeValues.Preserve }));
+        foreach (var run in Field("NUMPAGES", "1", style)) page.AppendChild(run);
         root.AppendChild(page);
     }
 
-    private static W.Run[] Field(string code, string result, System.Func<W.RunProperties> style) => new[]
+    private static W.Run[] Field(string code, string result, Func<W.RunProperties> style) => new[]
     {
-        new W.Run(style.Invoke(), new W.FieldChar { FieldCharType = FieldCharValues.Begin }),
-        new W.Run(style.Invoke(), new W.FieldCode(" " + code + " ") { Space = SpaceProcessingModeValues.Preserve }),
-        new W.Run(style.Invoke(), new W.FieldChar { FieldCharType = FieldCharValues.Separate }),
-        new W.Run(style.Invoke(), new W.Text(result)),
-        new W.Run(style.Invoke(), new W.FieldChar { FieldCharType = FieldCharValues.End })
+        new W.Run(style(), new W.FieldChar { FieldCharType = FieldCharValues.Begin }),
+        new W.Run(style(), new W.FieldCode(" " + code + " ") { Space = SpaceProcessingModeValues.Preserve }),
+        new W.Run(style(), new W.FieldChar { FieldCharType = FieldCharValues.Separate }),
+        new W.Run(style(), new W.Text(result)),
+        new W.Run(style(), new W.FieldChar { FieldCharType = FieldCharValues.End })
     };
 
     private static void AddStyles(MainDocumentPart main)
@@ -458,7 +458,7 @@ public static partial class DocTemplates
         if (pageMargin is not null)
         {
             var target = sectPr.GetFirstChild<W.PageMargin>();
-            if (target is null) sectPr.AppendChild((W.PageMargin)pageMargin.CloneNode(true));
+            if (target is null) sectPr.AppendChild(pageMargin.CloneNode(true));
             else
             {
                 target.Top = pageMargin.Top;
