@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
         // on selrarel.local is served straight from the web folder.
         core.AddWebResourceRequestedFilter("https://documente.selrarel.local" + DocumentSession.ContentPath + "*",
             CoreWebView2WebResourceContext.All);
-        core.AddWebResourceRequestedFilter("https://documente.selrarel.local/_date/*",
+        core.AddWebResourceRequestedFilter("https://documente.selrarel.local" + DocumentSession.PayloadPath + "*",
             CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += OnWebResourceRequested;
 

@@ -103,13 +103,13 @@ public static class SheetWriter
         }
         else
         {
-            // A number is written as a number unless T is 1 or 4, in which case it falls through
-            // to the string branch. A string is read as a boolean only when T is 3.
+            // A number is written as a number unless T is String or ForceString, in which case it
+            // falls through to the string branch. A string is read as a boolean only when T is Boolean.
             switch (Scalar(cell.V))
             {
-                case double d when cell.T is not (1 or 4): target.Value = d; break;
+                case double d when cell.T is not (CellValueType.String or CellValueType.ForceString): target.Value = d; break;
                 case bool b: target.Value = b; break;
-                case string s when cell.T == 3: target.Value = s is "1" or "true" or "TRUE"; break;
+                case string s when cell.T == CellValueType.Boolean: target.Value = s is "1" or "true" or "TRUE"; break;
                 case null: break;
                 default: target.SetValue(Scalar(cell.V)!.ToString()!); break;
             }
@@ -253,7 +253,7 @@ public static class SheetWriter
     {
         // The characters []:*?/\ are removed because Excel forbids them in sheet names. Names are
         // then cut to Excel's 31-character limit.
-        string clean = new(((name.Length > 0 ? name : "Foaie"))
+        string clean = new((name.Length > 0 ? name : "Foaie")
             .Where(ch => !"[]:*?/\\".Contains(ch)).ToArray());
         if (clean.Length > 31) clean = clean.Substring(0, 31);
         if (clean.Length == 0) clean = "Foaie";

@@ -11,7 +11,7 @@ namespace SelraRel.Documents;
 /// </summary>
 public sealed class StyleTable
 {
-    private UniverWorkbook _workbook = null!;
+    private readonly UniverWorkbook _workbook;
     /// <summary>
     /// Equal style keys share a single registry id, so identical formatting is stored only once.
     /// </summary>
