@@ -31,7 +31,7 @@ public sealed class AiSession
     /// <summary>
     /// Indexul de la care, în _messages, pornesc mesajele turei curente. Se ține
     /// minte ca, dacă omul anulează la mijlocul unei ture, să poată fi aruncate fără
-    /// să murdărească istoria cu o ture de unelte fără răspuns.
+    /// să murdărească istoria cu o tură de unelte fără răspuns.
     /// </summary>
     private int _pendingTools;
 
@@ -99,9 +99,9 @@ public sealed class AiSession
         var ct = _cts.Token;
         try
         {
-            // Dacă turai precedenta a fost anulată la mijloc, ultimul element e un
+            // Dacă tura precedentă a fost anulată la mijloc, ultimul element e un
             // asistent cu tool_use fără rezultatele lor, iar mesajul nou ar urma
-            // direct după, iar istoria ar fi una de respins. Se aruncă ture
+            // direct după, iar istoria ar fi una de respins. Se aruncă tura
             // incompletă întreagă.
             if (_pendingTools >= 0 && _pendingTools < _messages.Count)
             {

@@ -21,11 +21,6 @@ public static class AiTools
 
 #pragma warning disable CA1416
     /// <summary>
-    /// Parses one JSON text into a standalone JsonElement.
-    /// </summary>
-    private static JsonElement J(string json) => JsonSerializer.Deserialize<JsonElement>(json);
-
-    /// <summary>
     /// The properties text must be a JSON object keyed by parameter name, and each required name
     /// should match one of those keys. These fields are static readonly, so malformed JSON throws
     /// during type initialization and makes every member of AiTools unusable.
