@@ -113,9 +113,9 @@ public sealed partial class MainWindow : Window
             CoreWebView2HostResourceAccessKind.Allow);
         // Only the document and payload prefixes on the documente host are intercepted; everything
         // on selrarel.local is served straight from the web folder.
-        core.AddWebResourceRequestedFilter("https://documente.selrarel.local" + DocumentSession.ContentPath + "*",
+        core.AddWebResourceRequestedFilter(HostBridge.DocumentHost + DocumentSession.ContentPath + "*",
             CoreWebView2WebResourceContext.All);
-        core.AddWebResourceRequestedFilter("https://documente.selrarel.local" + DocumentSession.PayloadPath + "*",
+        core.AddWebResourceRequestedFilter(HostBridge.DocumentHost + DocumentSession.PayloadPath + "*",
             CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += OnWebResourceRequested;
 

@@ -19,7 +19,7 @@ namespace SelraRel.Host;
 public sealed class HostBridge
 {
     /// <summary>The host that MainWindow intercepts for document bytes and payloads.</summary>
-    private const string DocumentHost = "https://documente.selrarel.local";
+    public const string DocumentHost = "https://documente.selrarel.local";
 
     private readonly CoreWebView2 _core;
     private readonly DocumentSession _session;
